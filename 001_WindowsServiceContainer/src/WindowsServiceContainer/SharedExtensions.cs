@@ -345,7 +345,7 @@ namespace SharedExtensions
 
         public static bool IsURL(this string value)
         {
-            return Regex.IsMatch(value, @"[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?", RegexOptions.IgnoreCase);
+            return Regex.IsMatch(value, @"(?:https?|ftp)://[a-z0-9](?:[a-z0-9-]*[a-z0-9])?(?:\.[a-z0-9](?:[a-z0-9-]*[a-z0-9])?)*", RegexOptions.IgnoreCase);
         }
 
         public static bool IsTrigger(this string value)
@@ -411,7 +411,7 @@ namespace SharedExtensions
             MatchCollection matches = Regex.Matches(Exception);
 
             foreach (Match match in matches)
-                Exception = Exception.Replace(match.Value, Path.GetFileName(match.Value));
+                Exception = Exception.Replace(match.Value, match.Value.Substring(match.Value.LastIndexOf('\\') + 1));
 
             return Exception;
         }

@@ -105,7 +105,7 @@ namespace SwyxMetaServices.AddIn
 
                 // Create web request object
                 WebRequest WebServiceRequest = WebRequest.Create(webUri);
-                var PostParameters = PostBody.ToXML(compression: true);
+                var PostParameters = PostBody.ToXML(ReturnBytes: true);
                 WebServiceRequest.Method = "POST";
                 WebServiceRequest.Timeout = 10000;
                 WebServiceRequest.GetRequestStream().Write(PostParameters, 0, PostParameters.Length);
@@ -183,7 +183,7 @@ namespace SwyxMetaServices.AddIn
                     SiAuto.Main.LogString(Level.Message, Bestandteil + ":GetSearchResults:Number search result", NumberResolutionResultString);
                     return NumberResolutionResultString;
                 }
-                else if (SearchType == SearchType.SearchContact || SearchType == SearchType.SearchNumber || SearchType == SearchType.SearchPhonebook)
+                else if (SearchType == SearchType.SearchContact || SearchType == SearchType.SearchNumber || SearchType == SearchType.SearchIndividual || SearchType == SearchType.SearchPhonebook)
                 {
                     SiAuto.Main.LogMessage(Bestandteil + ":GetSearchResults:Creating search result collection for advanced client search");
 
