@@ -139,8 +139,8 @@ namespace Tests
             Assert.Equal("R3L832U=", "Grüße".EncodeISO8859AsBase64());
             var Table = new DataTable();
             Table.Columns.Add("Name");
-            Table.Rows.Add("Anna");
-            Assert.Equal("<table class=\"List\"><tr class=\"List\"><td>Name</td></tr><tr class=\"List\"><td>Anna</td></tr></table>", ExtensionMethods.ToHtmlTable(Table));
+            Table.Rows.Add("Anna <b>& Bernd</b>");
+            Assert.Equal("<table class=\"List\"><tr class=\"List\"><td>Name</td></tr><tr class=\"List\"><td>Anna &lt;b&gt;&amp; Bernd&lt;/b&gt;</td></tr></table>", ExtensionMethods.ToHtmlTable(Table));
             Assert.Equal("de", new System.Globalization.CultureInfo("de-AT").ToTopCulture().Name);
             Assert.Equal(0, (-5L).ToPositive());
             Assert.Equal("key:a value:2", ExtensionMethods.GetParameterInfo(typeof(Dictionary<string, int>).GetMethod("Add"), "a", 2));
@@ -198,11 +198,17 @@ namespace Tests
 
             bool Entered = false;
             var FileLock = new FileLock("phonebook.csv");
-            var Other = new Thread(() => { using (new FileLock("PHONEBOOK.CSV")) Entered = true; });
+            var Release = new ManualResetEvent(false);
+            var Other = new Thread(() => { using (new FileLock("PHONEBOOK.CSV")) { Entered = true; Release.WaitOne(); } });
+            var Third = new Thread(() => new FileLock("phonebook.csv").Dispose());
             Other.Start();
             Assert.False(Other.Join(200));
             FileLock.Dispose();
-            Assert.True(Other.Join(5000) && Entered);
+            Assert.True(SpinWait.SpinUntil(() => Entered, 5000));
+            Third.Start();
+            Assert.False(Third.Join(200));
+            Release.Set();
+            Assert.True(Other.Join(5000) && Third.Join(5000));
         }
 
         private static void RunOnOtherThread(Action Action)

@@ -26,7 +26,7 @@ namespace SharedExtensions
                 System.Drawing.Bitmap map = (System.Drawing.Bitmap)Object;
 
                 MemoryStream stream = new MemoryStream();
-                map.Save(stream, map.RawFormat);
+                map.Save(stream, map.RawFormat.Equals(ImageFormat.MemoryBmp) ? ImageFormat.Png : map.RawFormat);
 
                 return stream.ToArray();
             }
@@ -182,7 +182,7 @@ namespace SharedExtensions
             Html += "<tr class=\"List\">";
             
             for (int col = 0; col < Table.Columns.Count; col++)
-                Html += "<td>" + Table.Columns[col].ColumnName + "</td>";
+                Html += "<td>" + System.Net.WebUtility.HtmlEncode(Table.Columns[col].ColumnName) + "</td>";
 
             Html += "</tr>";
 
@@ -191,7 +191,7 @@ namespace SharedExtensions
                 Html += "<tr class=\"List\">";
 
                 for (int col = 0; col < Table.Columns.Count; col++)
-                    Html += "<td>" + Table.Rows[row][col]?.ToString() + "</td>";
+                    Html += "<td>" + System.Net.WebUtility.HtmlEncode(Table.Rows[row][col]?.ToString()) + "</td>";
 
                 Html += "</tr>";
             }

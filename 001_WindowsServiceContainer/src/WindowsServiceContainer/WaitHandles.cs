@@ -176,9 +176,8 @@ namespace SharedExtensions
             m_FileName = FileName;
 
             if (!FileLocks.Identifier.TryGetValue(m_FileName, out m_ReaderWriterLockSlim))
-                m_ReaderWriterLockSlim = new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion);
+                m_ReaderWriterLockSlim = FileLocks.Identifier.GetOrAdd(m_FileName, new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion));
 
-            FileLocks.Identifier[m_FileName] = m_ReaderWriterLockSlim;
             m_ReaderWriterLockSlim.EnterWriteLock();
         }
 
@@ -188,7 +187,6 @@ namespace SharedExtensions
                 return;
 
             m_ReaderWriterLockSlim.ExitWriteLock();
-            FileLocks.Identifier.TryRemove(m_FileName, out m_ReaderWriterLockSlim);
         }
     }
 }
