@@ -33,10 +33,10 @@ namespace SharedExtensions
             
             if (Object is System.Drawing.Icon)
             {
-                System.Drawing.Icon map = (System.Drawing.Icon)Object;
+                System.Drawing.Icon icon = (System.Drawing.Icon)Object;
 
                 MemoryStream stream = new MemoryStream();
-                map.Save(stream);
+                icon.Save(stream);
 
                 return stream.ToArray();
             }
@@ -315,10 +315,10 @@ namespace SharedExtensions
             var key = new byte[8];
             Array.Copy(publicKey, key, 8);
 
-            System.Security.Cryptography.DESCryptoServiceProvider cryptic = new System.Security.Cryptography.DESCryptoServiceProvider();
-            System.Security.Cryptography.ICryptoTransform icryptic = cryptic.CreateEncryptor(key, key);
+            System.Security.Cryptography.DESCryptoServiceProvider des = new System.Security.Cryptography.DESCryptoServiceProvider();
+            System.Security.Cryptography.ICryptoTransform encryptor = des.CreateEncryptor(key, key);
 
-            return Convert.ToBase64String(icryptic.TransformFinalBlock(Encoding.UTF8.GetBytes(value), 0, Encoding.UTF8.GetBytes(value).Length));
+            return Convert.ToBase64String(encryptor.TransformFinalBlock(Encoding.UTF8.GetBytes(value), 0, Encoding.UTF8.GetBytes(value).Length));
         }
 
         public static string DecryptDES(this string value, byte[] publicKey)
@@ -332,10 +332,10 @@ namespace SharedExtensions
             var key = new byte[8];
             Array.Copy(publicKey, key, 8);
 
-            System.Security.Cryptography.DESCryptoServiceProvider cryptic = new System.Security.Cryptography.DESCryptoServiceProvider();
-            System.Security.Cryptography.ICryptoTransform icryptic = cryptic.CreateDecryptor(key, key);
+            System.Security.Cryptography.DESCryptoServiceProvider des = new System.Security.Cryptography.DESCryptoServiceProvider();
+            System.Security.Cryptography.ICryptoTransform decryptor = des.CreateDecryptor(key, key);
 
-            return Encoding.UTF8.GetString(icryptic.TransformFinalBlock(Convert.FromBase64String(value), 0, Convert.FromBase64String(value).Length));
+            return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(Convert.FromBase64String(value), 0, Convert.FromBase64String(value).Length));
         }
 
         public static bool IsMailAddress(this string value)

@@ -156,7 +156,7 @@ namespace SharedExtensions
     
     internal static class FileLocks
     {
-        public static readonly ConcurrentDictionary<string, ReaderWriterLockSlim> Identifier = new ConcurrentDictionary<string, ReaderWriterLockSlim>(StringComparer.OrdinalIgnoreCase);
+        public static readonly ConcurrentDictionary<string, ReaderWriterLockSlim> Locks = new ConcurrentDictionary<string, ReaderWriterLockSlim>(StringComparer.OrdinalIgnoreCase);
     }
 
     public class FileLock : IDisposable
@@ -175,8 +175,8 @@ namespace SharedExtensions
 
             m_FileName = FileName;
 
-            if (!FileLocks.Identifier.TryGetValue(m_FileName, out m_ReaderWriterLockSlim))
-                m_ReaderWriterLockSlim = FileLocks.Identifier.GetOrAdd(m_FileName, new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion));
+            if (!FileLocks.Locks.TryGetValue(m_FileName, out m_ReaderWriterLockSlim))
+                m_ReaderWriterLockSlim = FileLocks.Locks.GetOrAdd(m_FileName, new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion));
 
             m_ReaderWriterLockSlim.EnterWriteLock();
         }
