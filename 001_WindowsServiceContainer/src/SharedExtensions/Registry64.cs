@@ -2,8 +2,6 @@ using System;
 using Gurock.SmartInspect;
 using Microsoft.Win32;
 
-#pragma warning disable 219
-
 namespace SharedExtensions
 {
     public enum LockType
