@@ -175,8 +175,7 @@ namespace SharedExtensions
 
             m_FileName = FileName;
 
-            if (!FileLocks.Locks.TryGetValue(m_FileName, out m_ReaderWriterLockSlim))
-                m_ReaderWriterLockSlim = FileLocks.Locks.GetOrAdd(m_FileName, new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion));
+            m_ReaderWriterLockSlim = FileLocks.Locks.GetOrAdd(m_FileName, Name => new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion));
 
             m_ReaderWriterLockSlim.EnterWriteLock();
         }
